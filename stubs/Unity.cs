@@ -86,8 +86,8 @@ namespace UnityEngine
         public static void RunFrame()
         {
             GUILayout.Screen.Clear();
-            foreach (var component in GameObject.Live.SelectMany(go => go.Components).ToList()) component.Send("Update");
-            foreach (var component in GameObject.Live.SelectMany(go => go.Components).ToList()) component.Send("OnGUI");
+            foreach (var message in new[] { "Update", "OnGUI" })
+                foreach (var component in GameObject.Live.SelectMany(go => go.Components).ToList()) component.Send(message);
             GUILayout.Click = null;
             Keyboard.current.Pressed.Clear();
         }
