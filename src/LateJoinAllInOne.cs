@@ -110,11 +110,11 @@ namespace ZenviNex.LateJoinAllInOne
 
             bool shouldBeJoinable = false;
 
-            if (Configs.AllowLateJoinAlways.Value && hasFree)
+            if (hasFree)
             {
-                // "Keep lobby joinable": treat as always joinable whenever slots exist
+                // "Keep lobby joinable" (with late join on): treat as always joinable whenever slots exist
                 // "Join only in ship phase": allow only when inShipPhase == true
-                if (Configs.KeepLobbyJoinableAlways.Value)
+                if (Configs.AllowLateJoinAlways.Value && Configs.KeepLobbyJoinableAlways.Value)
                     shouldBeJoinable = true;
                 else
                     shouldBeJoinable = sor.inShipPhase;

@@ -141,6 +141,11 @@ namespace LateJoinAllInOne.Tests
         [Fact]
         public void LobbyJoinableOnlyInShipPhaseOrWithSlotsKnownOrAsHost()
         {
+            Configs.AllowLateJoinAlways.Value = false;
+            _menu.InviteFriendsButton();
+            Assert.True(_network.lobbyJoinable);
+            Configs.AllowLateJoinAlways.Value = true;
+
             Configs.KeepLobbyJoinableAlways.Value = false;
             _round.StartGame();
             Assert.False(_network.lobbyJoinable);
@@ -208,7 +213,7 @@ namespace LateJoinAllInOne.Tests
             GUILayout.Click = "Apply / Refresh lobby joinable";
             Engine.RunFrame();
             Assert.Contains("Refreshed.", GUILayout.Screen);
-            Assert.False(_network.lobbyJoinable);
+            Assert.True(_network.lobbyJoinable);
 
             Frame(Key.F6);
             Assert.Empty(GUILayout.Screen);
