@@ -1,4 +1,4 @@
-// The host's part: loads the plugin as BepInEx does, then calls the game the way the game would.
+// Plays BepInEx and the game: loads the plugin as BepInEx does, then calls the game the way the game would.
 using System;
 using Unity.Netcode;
 using UnityEngine;

@@ -80,7 +80,7 @@ namespace UnityEngine
         }
     }
 
-    // Not Unity's: the host's part runs one frame with it.
+    // Not Unity's: the example and the tests run one frame with it.
     public static class Engine
     {
         public static void RunFrame()
